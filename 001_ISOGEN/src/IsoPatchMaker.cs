@@ -107,7 +107,7 @@ namespace ISOGEN{
 				foreach( String str1 in arrLBA1 )
 				{
 					//无论与原文件大小是否一致，都处理
-					if( str1.EndsWith( strPath2 ) )
+					if( str1.EndsWith( "|" + strPath2 ) )
 					{
 						bExistedInOrigIso = true;
 						//如果该文件在源文件中有多个链接 则继续向下遍历相同文件 直到遍历完毕算作一个链接文件处理
@@ -485,7 +485,7 @@ namespace ISOGEN{
 				int nSize2 = Convert.ToInt32( arrStr2Parts[1], 16 );
 				foreach( String strLBA1 in arrayListLBA1 )
 				{
-					if( strLBA1.EndsWith( strFileName2 ) )
+					if( strLBA1.EndsWith( "|" + strFileName2 ) )
 					{
 						String[] arrStr1Parts = strLBA1.Split('|');
 						int nLBA1 = Convert.ToInt32( arrStr1Parts[0], 16 ) * 2048;
