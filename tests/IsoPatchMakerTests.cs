@@ -146,18 +146,11 @@ public class IsoPatchMakerTests : IDisposable {
 	public void BrowseFillsEachPathAndCancelClearsIt() {
 		string iso = Path.Combine(dir, "x.iso");
 		File.WriteAllText(iso, "x");
-		Ui.Get<TextBox>(form, "txtNewIso").Text = "kept";
-		Ui.ChooseInNextFileDialog(iso);
-		Ui.Get<Button>(form, "btnBrowOldIso").PerformClick();
-		Assert.Equal(iso, Ui.Get<TextBox>(form, "txtOldIso").Text);
-		Ui.ChooseInNextFileDialog(null);
-		Ui.Get<Button>(form, "btnBrowNewIso").PerformClick();
-		Assert.Equal("", Ui.Get<TextBox>(form, "txtNewIso").Text);
-		Ui.ChooseInNextFileDialog(iso);
-		Ui.Get<Button>(form, "btnBrowNewIso").PerformClick();
-		Assert.Equal(iso, Ui.Get<TextBox>(form, "txtNewIso").Text);
-		Ui.ChooseInNextFileDialog(null);
-		Ui.Get<Button>(form, "btnBrowOldIso").PerformClick();
-		Assert.Equal("", Ui.Get<TextBox>(form, "txtOldIso").Text);
+		foreach (string side in new[] { "Old", "New" }) {
+			Ui.Browse(form, "btnBrow" + side + "Iso", iso);
+			Assert.Equal(iso, Ui.Get<TextBox>(form, "txt" + side + "Iso").Text);
+			Ui.Browse(form, "btnBrow" + side + "Iso", null);
+			Assert.Equal("", Ui.Get<TextBox>(form, "txt" + side + "Iso").Text);
+		}
 	}
 }

@@ -119,12 +119,10 @@ public class LBAExtractTests : IDisposable {
 	[Fact]
 	public void BrowseFillsThePathAndCancelClearsIt() {
 		string iso = Image("");
-		Ui.ChooseInNextFileDialog(iso);
-		Ui.Get<Button>(form, "btnBrow").PerformClick();
+		Ui.Browse(form, "btnBrow", iso);
 		Assert.Equal(iso, Ui.Get<TextBox>(form, "txtISO").Text);
 		Assert.True(Ui.Get<Button>(form, "btnExtract").Enabled);
-		Ui.ChooseInNextFileDialog(null);
-		Ui.Get<Button>(form, "btnBrow").PerformClick();
+		Ui.Browse(form, "btnBrow", null);
 		Assert.Equal("", Ui.Get<TextBox>(form, "txtISO").Text);
 		Assert.False(Ui.Get<Button>(form, "btnExtract").Enabled);
 	}

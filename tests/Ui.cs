@@ -75,13 +75,14 @@ static class Ui {
 		});
 	}
 
-	/// <summary>Types path as the file name of the next file dialog and clicks Open, or clicks Cancel when path is null.</summary>
-	public static void ChooseInNextFileDialog(string path) {
+	/// <summary>Clicks the form's button, then in the file dialog it opens types path as the file name and clicks Open, or clicks Cancel when path is null.</summary>
+	public static void Browse(Form form, string button, string path) {
 		OnNextDialog(dialog => {
 			if (path != null)
 				dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
 			Click(dialog, path != null ? "Open" : "Cancel");
 		});
+		Get<Button>(form, button).PerformClick();
 	}
 
 	public static void Click(Form form, string text) {
