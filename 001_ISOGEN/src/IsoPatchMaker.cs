@@ -30,8 +30,6 @@ namespace ISOGEN{
 		#region 生成补丁
 		void BtnMakePatchClick(object sender, System.EventArgs e)
 		{
-			// DoEvents lets clicks through during the run, so the button is disabled.
-			btnMakePatch.Enabled = false;
 			String strIsoPathOld = txtOldIso.Text;
 			String strIsoPathNew = txtNewIso.Text;
 			//新建Head.bin文件记录补丁文件列表
@@ -49,6 +47,9 @@ namespace ISOGEN{
 			ArrayList arrLBA2 = formLBA1.extractLBA( strIsoPathNew );
 			if( arrLBA2 == null )
 				return;
+			// DoEvents lets clicks through during the run, so the button is disabled once both lists
+			// are read; a list that can't be read leaves it on for another try.
+			btnMakePatch.Enabled = false;
 			FileStream fsHeadBin = new FileStream(strHeadPath, FileMode.Create, FileAccess.ReadWrite);
 			FileStream fsDataBin = new FileStream(strDataPath, FileMode.Create, FileAccess.ReadWrite);
 			//head.bin中头8个字节为固定信息
