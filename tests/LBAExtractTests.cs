@@ -59,11 +59,10 @@ public class LBAExtractTests : IDisposable {
 		CheckList(iso, text.Substring(0, text.Length - 2).Split(new[] { "\r\n" }, StringSplitOptions.None));
 	}
 
-	[Theory]
-	[InlineData("-XA")]
-	[InlineData("")]
-	public void ExtractLBAReadsBothRecordLayouts(string options) {
-		string iso = Image(options);
+	/// <summary>The export test reads plain 34-byte records; this one reads 48-byte XA records.</summary>
+	[Fact]
+	public void ExtractLBAReadsXARecords() {
+		string iso = Image("-XA");
 		CheckList(iso, form.extractLBA(iso));
 	}
 
