@@ -60,10 +60,8 @@ namespace LBAExtract
         /// </summary>
         public ArrayList extractLBA(string path)
         {
-            ArrayList l = null;
-            FileStream fs = null;
-            fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-            l = new ArrayList();
+            FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+            ArrayList l = new ArrayList();
             int nCurrByte = 0;
             string dir = "";
             Dictionary<int, string> dNumDir = new Dictionary<int, string>();
@@ -124,7 +122,7 @@ namespace LBAExtract
 
                             try
                             {
-                                dir = dNumDir[fatherDirNum].ToString();
+                                dir = dNumDir[fatherDirNum];
                             }
                             catch (Exception)
                             {
@@ -269,9 +267,8 @@ namespace LBAExtract
                 // written. A repeated key makes Add throw, which returns false.
                 if (block[25] == 0x02)
                 {
-                    // The hex round-trip yields block[32] as an int. A name longer than the record
-                    // makes Array.Copy throw, which returns false.
-                    int iLength = Convert.ToInt32(block[32].ToString("X2"), 16);
+                    // A name longer than the record makes Array.Copy throw, which returns false.
+                    int iLength = block[32];
                     byte[] tmp = new byte[iLength];
                     Array.Copy(block, 33, tmp, 0, iLength);
                     // Names are decoded with the system's default ANSI code page.
@@ -287,7 +284,7 @@ namespace LBAExtract
                     string lba = BitConverter.ToInt32(block, 2).ToString("X8");
                     string length = BitConverter.ToInt32(block, 10).ToString("X8");
                     string seek = (fs.Position - blockSize + 2).ToString("X8");
-                    int iLength = Convert.ToInt32(block[32].ToString("X2"), 16);
+                    int iLength = block[32];
                     byte[] tmp = new byte[iLength];
                     Array.Copy(block, 33, tmp, 0, iLength);
                     string fileName = Encoding.Default.GetString(tmp).Trim();
@@ -378,9 +375,8 @@ namespace LBAExtract
         public Dictionary<string, DirInfo> extractDirInfo(string path)
         {
             Dictionary<string, DirInfo> lDirInfo = new Dictionary<string, DirInfo>();
-            ArrayList l = null;
             FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-            l = new ArrayList();
+            ArrayList l = new ArrayList();
             int nCurrByte = 0;
             string dir = "";
             DirInfo currdi = null;
@@ -444,7 +440,7 @@ namespace LBAExtract
 
                             try
                             {
-                                dir = dNumDir[fatherDirNum].ToString();
+                                dir = dNumDir[fatherDirNum];
                             }
                             catch (Exception)
                             {
