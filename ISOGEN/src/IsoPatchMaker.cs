@@ -53,8 +53,7 @@ namespace ISOGEN{
 			FileStream fsHeadBin = new FileStream(strHeadPath, FileMode.Create, FileAccess.ReadWrite);
 			FileStream fsDataBin = new FileStream(strDataPath, FileMode.Create, FileAccess.ReadWrite);
 			//head.bin中头8个字节为固定信息
-			Byte[] byteInfo = new Byte[4];
-			byteInfo = System.Text.Encoding.ASCII.GetBytes("DNR@");
+			Byte[] byteInfo = System.Text.Encoding.ASCII.GetBytes("DNR@");
 			fsHeadBin.Write(byteInfo, 0, byteInfo.Length);
 			// Four zero bytes reserved for the header length, filled in after the patch is
 			// written.
