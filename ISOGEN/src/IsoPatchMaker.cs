@@ -44,7 +44,7 @@ namespace ISOGEN{
 			if( arrLBA1 == null )
 				return;
 			LBAExtract.Form1 formLBA2 = new LBAExtract.Form1();
-			ArrayList arrLBA2 = formLBA1.extractLBA( strIsoPathNew );
+			ArrayList arrLBA2 = formLBA2.extractLBA( strIsoPathNew );
 			if( arrLBA2 == null )
 				return;
 			// DoEvents lets clicks through during the run, so the button is disabled once both lists
